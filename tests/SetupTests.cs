@@ -52,7 +52,7 @@ public class SetupTests : IDisposable {
   static void Press(params string[] keys) {
     Process.Start("xdotool", "search --sync --onlyvisible --name seldanex").WaitForExit();
     Thread.Sleep(1500);
-    Process.Start("xdotool", "key --delay 300 " + string.Join(" ", keys)).WaitForExit();
+    if (keys.Length > 0) Process.Start("xdotool", "key --delay 300 " + string.Join(" ", keys)).WaitForExit();
   }
 
   Process Editor() {
