@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
@@ -251,14 +252,14 @@ class Pill : Control, IButtonControl {
 
   protected override void OnPaint(PaintEventArgs e) {
     Graphics g = e.Graphics;
-    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+    g.SmoothingMode = SmoothingMode.AntiAlias;
     // The corners outside the rounded shape take the parent's colour, so the pill blends into the
     // dialog.
     g.Clear(Parent != null ? Parent.BackColor : BackColor);
     // The 2 px margin leaves room for the focus ring. For a 128×40 pill, d = 35 and w = 123, so
     // the right arc starts at x = 90. Pressing shifts the shape down by 1 px.
     float m = 2f, d = Height - m * 2f - 1, w = Width - m * 2f - 1, y0 = m + (down ? 1 : 0);
-    using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath()) {
+    using (GraphicsPath path = new GraphicsPath()) {
       path.AddArc(m, y0, d, d, 90, 180);
       path.AddArc(m + w - d, y0, d, d, 270, 180);
       path.CloseFigure();
@@ -269,7 +270,7 @@ class Pill : Control, IButtonControl {
       if (edge != Color.Empty && edge.A > 0)
         using (Pen ring = new Pen(edge, Focused ? 2f : 1.2f)) g.DrawPath(ring, path);
     }
-    System.Drawing.Rectangle r = ClientRectangle;
+    Rectangle r = ClientRectangle;
     if (down) r.Offset(0, 1);
     TextRenderer.DrawText(g, Text, Font, r, Ink,
       TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
