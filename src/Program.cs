@@ -151,8 +151,7 @@ internal static class Setup {
     // Dark title bar, so the frame does not flash white above the dark content
     // (DWMWA_USE_IMMERSIVE_DARK_MODE).
     form.HandleCreated += delegate {
-      // The size is 4 because the value passed is one int.
-      try { int on = 1; DwmSetWindowAttribute(form.Handle, 20, ref on, 4); } catch {}
+      try { int on = 1; DwmSetWindowAttribute(form.Handle, 20, ref on, sizeof(int)); } catch {}
     };
 
     PictureBox mark = new PictureBox { Size = new Size(64, 64), Location = new Point(32, 32), SizeMode = PictureBoxSizeMode.Zoom };
